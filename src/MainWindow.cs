@@ -1629,7 +1629,7 @@ namespace WinCT_DLC
                 }
                 do {
                     using (var workbook = new XLWorkbook(XLEventTracking.Disabled)) {
-                        using (var workSheet = workbook.Worksheets.Add("Sheet1")) {
+                        { var workSheet = workbook.Worksheets.Add("Sheet1");
                             int i;
                             // Rows are numbered from 1 in each sheet; writed carries over between
                             // files so that each row is written once.
@@ -1658,13 +1658,13 @@ namespace WinCT_DLC
                                         flg = false;
                                     }
                                     switch (cell.DataType) {
-                                        case XLCellValues.TimeSpan:
+                                        case XLDataType.TimeSpan:
                                             cell.Style.NumberFormat.SetFormat("hh:mm:ss.000");
                                             break;
-                                        case XLCellValues.Text:
-                                        case XLCellValues.Number:
-                                        case XLCellValues.Boolean:
-                                        case XLCellValues.DateTime:
+                                        case XLDataType.Text:
+                                        case XLDataType.Number:
+                                        case XLDataType.Boolean:
+                                        case XLDataType.DateTime:
                                             break;
                                     }
 
