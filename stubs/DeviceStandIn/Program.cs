@@ -14,7 +14,7 @@ float? peak = null, bottom = null;
 int filter = 8, rate = 3;
 bool streaming = false;
 
-var port = new SerialPort(args[0], 38400, Parity.Even, 8, StopBits.One) {
+var port = new SerialPort(args[0], 38400, Parity.None, 8, StopBits.One) {
     Handshake = Handshake.None,
     NewLine = "\r\n",
 };
