@@ -37,6 +37,7 @@ namespace WinCT_DLC
         private const int MAX_LOG_COUNT = 1048576;
         private const int DEFAULT_FILE_FILTER_INDEX = 1;
         private const int DEFAULT_FILE_DIVE_COUNT = 300000;
+        private const int MAX_DEB_COUNT = 1000;
 
         //------------------------------------------
         // 内部変数
@@ -56,6 +57,7 @@ namespace WinCT_DLC
         private bool save_enable;
         private bool Initialize_flg;
         private bool NO_PKBT_flg;
+        private bool Close_Proc_flg;
         private int Log_Time_Left;
         private int Stop_Mode;
         private bool MI_Status;
@@ -429,8 +431,12 @@ namespace WinCT_DLC
         private void Serial_Close_Proc() {
             try {
                 Rev_Check_Stop();
-                if (serial.IsOpen) {
+                // A failed STOP write calls back here; the flag keeps that call from sending STOP
+                // again.
+                if (serial.IsOpen && Close_Proc_flg == false) {
+                    Close_Proc_flg = true;
                     Stop_Read_Weight(1);  // 通信停止
+                    Close_Proc_flg = false;
                 }
                 serial.DataReceived -= new SerialDataReceivedEventHandler(Recieve); //受信イベントを再び起動させないイベント追加することで再起動できる
                 serial.Close();
@@ -460,7 +466,7 @@ namespace WinCT_DLC
                             // touched only through the Dispatcher.
                             recieved_data = string.Copy(serial.ReadLine());
                             //デバッグコード
-                            deb_strlist.Add(recieved_data);
+                            Deb_Add(recieved_data);
                             //デバッグコード
                             Recieve_Disp = true; // RXランプ点灯（データ送信毎に点灯）
 
@@ -636,7 +642,7 @@ namespace WinCT_DLC
             try {
                 if (serial.IsOpen) {
                     //デバッグコード
-                    deb_strlist.Add("TX->" + data);
+                    Deb_Add("TX->" + data);
                     //デバッグコード
                     send_command = data.Substring(0, 4); // コマンド切り出し
                     // WriteLine appends serial.NewLine (CRLF), which is the terminator the device
@@ -653,6 +659,19 @@ namespace WinCT_DLC
                 MessageBoxButton Cau_btn = MessageBoxButton.OK;
                 MessageBoxImage Cau_image = MessageBoxImage.Error;
                 MessageBox.Show(Cau_CommOpenError, Cau_title, Cau_btn, Cau_image);
+            }
+        }
+
+        //------------------------------------------
+        // デバッグコード: the receive thread and the UI thread both add, so the list is locked and
+        // keeps only the last MAX_DEB_COUNT lines.
+        //------------------------------------------
+        private void Deb_Add(string text) {
+            lock (deb_strlist) {
+                if (deb_strlist.Count >= MAX_DEB_COUNT) {
+                    deb_strlist.RemoveAt(0);
+                }
+                deb_strlist.Add(text);
             }
         }
 
@@ -814,12 +833,12 @@ namespace WinCT_DLC
 
                 // ログタイマー
                 if (Logging_Timer_Enable == true) {
-                    // Log_Time_Left counts rows, not seconds. It starts at seconds * rate_cnt + 1,
-                    // so logging stops after exactly seconds * rate_cnt rows.
+                    // Log_Time_Left counts rows, not seconds. It starts at seconds * rate_cnt + 1
+                    // and logging stops when it reaches 1, after exactly seconds * rate_cnt rows.
                     Log_Time_Left -= 1;
                     // 残り時間を秒に切り捨てて、小数点以下の数値を取り除く（０となる場合は空白を表示すると同時にログ終了）
                     Logging_Time_Left_Disp = (int)(Math.Truncate((float)((Log_Time_Left - 1) / rate_cnt) + 1));
-                    if (Log_Time_Left == 0) {
+                    if (Log_Time_Left == 1) {
                         Continuous_Logging_Tgl = false;
                     }
                 }
@@ -1244,18 +1263,25 @@ namespace WinCT_DLC
                 // The port is closed for the duration of the save and reopened by
                 // Re_Weighing_Info, with the display state restored from the latch.
                 Latch_Weighing_Info();
+                // A failed save sets this back to true, so the log still counts as unsaved.
+                save_enable = false; // 保存済み
                 // FilterIndex is 1-based: 1 is CSV and 2 is xlsx.
                 if (sfd.FilterIndex == 1) {
                     this.Dispatcher.Invoke(new Action(() => {
-                        Stream Stream;
-                        Stream = sfd.OpenFile();
-                        if (Stream != null) {
-                            StreamWriter s = new StreamWriter(Stream);
-                            for (int i = 0; i < buf_data.Count; i++) {
-                                s.Write(buf_data[i].ToString() + "\r\n");
+                        try {
+                            using (Stream Stream = sfd.OpenFile()) {
+                                if (Stream != null) {
+                                    StreamWriter s = new StreamWriter(Stream);
+                                    for (int i = 0; i < buf_data.Count; i++) {
+                                        s.Write(buf_data[i].ToString() + "\r\n");
+                                    }
+                                    s.Close();
+                                    Stream.Close();
+                                }
                             }
-                            s.Close();
-                            Stream.Close();
+                        }
+                        catch {
+                            Save_Error();
                         }
                         this.Dispatcher.Invoke(new Action(() => {
                             Sav_Clr_Btn_Enable = true;
@@ -1266,7 +1292,6 @@ namespace WinCT_DLC
                 else {
                     Output_Xlxs_File(buf_data, sfd.FileName);
                 }
-                save_enable = false; // 保存済み
                 Save_Folder_Path = string.Copy(Path.GetDirectoryName(sfd.FileName));
                 // The chosen format is remembered and written to the settings file on close.
                 FileFilterIndex = sfd.FilterIndex;
@@ -1612,7 +1637,7 @@ namespace WinCT_DLC
 
         // xlsx出力処理
         private async void Output_Xlxs_File(ObservableCollection<string> data, string file_path) {
-            await Task.Run(() =>
+            Task save_task = Task.Run(() =>
             {
 
                 int temp = 0;
@@ -1691,6 +1716,26 @@ namespace WinCT_DLC
                     Re_Weighing_Info();
                 }));
             });
+            // A failed save must not end the program: the error is shown and the port is reopened
+            // here on the UI thread.
+            try {
+                await save_task;
+            }
+            catch {
+                Save_Error();
+                Sav_Clr_Btn_Enable = true;
+                Re_Weighing_Info();
+            }
+        }
+
+        // 保存失敗
+        private void Save_Error() {
+            save_enable = true; // 未保存
+            string Cau_SaveError = "File Save Error.";
+            string Cau_title = "Caution";
+            MessageBoxButton Cau_btn = MessageBoxButton.OK;
+            MessageBoxImage Cau_image = MessageBoxImage.Error;
+            MessageBox.Show(Cau_SaveError, Cau_title, Cau_btn, Cau_image);
         }
 
         // 一時停止時の保存カウンタ
