@@ -435,7 +435,7 @@ namespace WinCT_DLC
                 // again.
                 if (serial.IsOpen && Close_Proc_flg == false) {
                     Close_Proc_flg = true;
-                    Stop_Read_Weight(1);  // 通信停止
+                    Stop_Read_Weight(STOP_MODE_SERIALCLOSE);  // 通信停止
                     Close_Proc_flg = false;
                 }
                 serial.DataReceived -= new SerialDataReceivedEventHandler(Recieve); //受信イベントを再び起動させないイベント追加することで再起動できる
@@ -543,7 +543,7 @@ namespace WinCT_DLC
                                     break;
                                 case "RCFM": // 問い合わせモード(穏やかなモードに切り替え)
                                              //モードチェック
-                                    if (Stop_Mode != 0) break;
+                                    if (Stop_Mode != STOP_MODE_NOWAIT) break;
                                     Rev_Check_Reset();
 
                                     // UI部スレッドから操作
@@ -1388,7 +1388,7 @@ namespace WinCT_DLC
                             FileFilterIndex = int.Parse(bufline[i].Substring("FileFilterIndex:".Length));
                         }
                         catch {
-                            FileFilterIndex = 1;
+                            FileFilterIndex = DEFAULT_FILE_FILTER_INDEX;
                         }
                     }
                     else if (bufline[i].StartsWith("FileDiveCount:")) {
