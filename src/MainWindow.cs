@@ -1110,9 +1110,8 @@ namespace WinCT_DLC
                     case 0: rate_cnt = 1;                                 d_interval = TimeSpan.FromMilliseconds(1000); break;
                     case 1: rate_cnt = 10;                                d_interval = TimeSpan.FromMilliseconds(100);  break;
                     // rate_cnt is the number of rows per second for each Output_Rate entry, and
-                    // d_interval is the time step between rows. The 50 Hz entry reuses
-                    // ReadInterval_Min, which equals 50.
-                    case 2: rate_cnt = ReadInterval_Min;                  d_interval = TimeSpan.FromMilliseconds(20);   break;
+                    // d_interval is the time step between rows.
+                    case 2: rate_cnt = 50;                                d_interval = TimeSpan.FromMilliseconds(20);   break;
                     case 3: rate_cnt = 100;                               d_interval = TimeSpan.FromMilliseconds(10);   break;
                     default: rate_cnt = 1;                                                      break;
                 }
@@ -1123,7 +1122,7 @@ namespace WinCT_DLC
                     // give 0, which is raised to 1 below.
                     case 0: list_update = rate_cnt / 1;                   break;
                     case 1: list_update = rate_cnt / 10;                  break;
-                    case 2: list_update = rate_cnt / ReadInterval_Min;  break;
+                    case 2: list_update = rate_cnt / 50;                  break;
                     case 3: list_update = rate_cnt / 100;                 break;
                     default: list_update = 1;                             break;
                 }
@@ -1500,9 +1499,7 @@ namespace WinCT_DLC
             lfl_text_flg = true;
             string temp = Header_of_File_Name.Text;
 
-            // STOP_TIMEOUT (200) doubles as the file-name header length limit that the tooltip
-            // text mentions.
-            if (Header_of_File_Name.Text.Length > STOP_TIMEOUT) {
+            if (Header_of_File_Name.Text.Length > 200) {
                 Header_of_File_Name.Text = pre_lfl_text;
                 Header_of_File_Name.Select(Header_of_File_Name.Text.Length, 0);
                 
