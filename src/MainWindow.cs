@@ -1289,7 +1289,7 @@ namespace WinCT_DLC
                     }));
                 }
                 else {
-                    Output_Xlxs_File(buf_data, sfd.FileName);
+                    Output_Xlsx_File(buf_data, sfd.FileName);
                 }
                 Save_Folder_Path = string.Copy(Path.GetDirectoryName(sfd.FileName));
                 // The chosen format is remembered and written to the settings file on close.
@@ -1633,7 +1633,7 @@ namespace WinCT_DLC
         }
 
         // xlsx出力処理
-        private async void Output_Xlxs_File(ObservableCollection<string> data, string file_path) {
+        private async void Output_Xlsx_File(ObservableCollection<string> data, string file_path) {
             Task save_task = Task.Run(() =>
             {
 
