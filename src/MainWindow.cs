@@ -560,8 +560,8 @@ namespace WinCT_DLC
                                         // This only works because GetBytes and ToSingle share the
                                         // same machine byte order.
                                         uint HEX32 = uint.Parse(s_data, System.Globalization.NumberStyles.AllowHexSpecifier);
-                                        byte[] r_ = System.BitConverter.GetBytes(HEX32);
-                                        weight = System.BitConverter.ToSingle(r_, 0);
+                                        byte[] result = System.BitConverter.GetBytes(HEX32);
+                                        weight = System.BitConverter.ToSingle(result, 0);
                                         if (Display_Data.IsChecked == true) {
                                             // Display mode subtracts both offsets. Measurement
                                             // mode subtracts only the zero adjustment, so RE-ZERO
@@ -581,8 +581,8 @@ namespace WinCT_DLC
                                 case "RFBT": // ボトム重量
                                     Action RFBT_ = () => {
                                         uint HEX32 = uint.Parse(s_data, System.Globalization.NumberStyles.AllowHexSpecifier);
-                                        byte[] r_ = System.BitConverter.GetBytes(HEX32);
-                                        weight = System.BitConverter.ToSingle(r_, 0);
+                                        byte[] result = System.BitConverter.GetBytes(HEX32);
+                                        weight = System.BitConverter.ToSingle(result, 0);
                                         if (Display_Data.IsChecked == true) {
                                             St_BmWeight = string.Format("{0:f" + int.Parse(Decimal_Point.Text) + "}", (weight - zero_adj_weight - rezero_weight));
                                         }
