@@ -837,7 +837,7 @@ namespace WinCT_DLC
                     // and logging stops when it reaches 1, after exactly seconds * rate_cnt rows.
                     Log_Time_Left -= 1;
                     // 残り時間を秒に切り捨てて、小数点以下の数値を取り除く（０となる場合は空白を表示すると同時にログ終了）
-                    Logging_Time_Left_Disp = (int)(Math.Truncate((float)((Log_Time_Left - 1) / rate_cnt) + 1));
+                    Logging_Time_Left_Disp = (Log_Time_Left - 1) / rate_cnt + 1;
                     if (Log_Time_Left == 1) {
                         Continuous_Logging_Tgl = false;
                     }
