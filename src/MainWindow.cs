@@ -1239,13 +1239,11 @@ namespace WinCT_DLC
             System.Windows.Forms.SaveFileDialog sfd
                         = new System.Windows.Forms.SaveFileDialog();
 
-            // 初期フォルダ
-            string save_folder = string.Copy(Save_Folder_Path);
             // デフォルトのファイル名を指定
             string d_Filename = this.Header_of_File_Name.Text + "-" + System.DateTime.Now.ToString("yyyyMMddHHmmss");
             sfd.FileName = d_Filename;
             // 保存フォルダを初期フォルダにしておく
-            sfd.InitialDirectory = @Save_Folder_Path;
+            sfd.InitialDirectory = Save_Folder_Path;
             // Above MAX_LOG_COUNT rows only CSV is offered, since a single sheet cannot hold them.
             if (buf_data.Count > MAX_LOG_COUNT) {
                 sfd.Filter = ".csv|*.csv";
